@@ -116,7 +116,7 @@ namespace Tests
         }
 
         [Theory, InlineData("tcp"), InlineData("serial")]
-        public void ControlsModeAndRun(string transport)
+        public async Task ControlsModeAndRun(string transport)
         {
             Connect(transport);
             Device.SetRegisters(15, 0xABC0);
@@ -147,7 +147,7 @@ namespace Tests
             var watch = System.Diagnostics.Stopwatch.StartNew();
             WaitStop();
             Assert.True(watch.ElapsedMilliseconds >= 400);
-            clear.Wait();
+            await clear;
 
             Device.SetCoil(100, true);
             Test();

@@ -13,7 +13,7 @@ dir=$(mktemp -d)
 export PLATE_SERIAL=$dir/plate
 bash stubs/device/start.sh "$PLATE_TCP_PORT" "$dir" &
 device=$!
-trap 'kill $device 2>/dev/null; wait $device 2>/dev/null; rm -rf "$dir"' EXIT
+trap 'kill $device 2>/dev/null; wait $device 2>/dev/null || true; rm -rf "$dir"' EXIT
 for _ in $(seq 100); do (exec 4<>"/dev/tcp/127.0.0.1/$PLATE_TCP_PORT") 2>/dev/null && break; sleep 0.1; done
 
 runner=${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
