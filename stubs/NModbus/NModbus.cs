@@ -85,16 +85,6 @@ namespace NModbus
             }
         }
 
-        /// <summary>
-        /// How many PDU bytes follow the function code of a reply, known from its first bytes.
-        /// </summary>
-        protected static int RemainingPduLength(byte functionCode, byte firstByte)
-        {
-            if ((functionCode & 0x80) != 0) return 1;
-            if (functionCode <= 4) return 1 + firstByte;
-            return 4;
-        }
-
         protected static void ReadExactly(Func<byte[], int, int, int> read, byte[] buffer, int offset, int count)
         {
             while (count > 0)
@@ -191,9 +181,19 @@ namespace NModbus
         }
 
         /// <summary>
+        /// How many PDU bytes follow the function code of a reply, known from its first bytes.
+        /// </summary>
+        private static int RemainingPduLength(byte functionCode, byte firstByte)
+        {
+            if ((functionCode & 0x80) != 0) return 1;
+            if (functionCode <= 4) return 1 + firstByte;
+            return 4;
+        }
+
+        /// <summary>
         /// Modbus CRC-16: initial value 0xFFFF, reflected polynomial 0xA001; sent low byte first.
         /// </summary>
-        internal static ushort Crc16(byte[] data, int count)
+        private static ushort Crc16(byte[] data, int count)
         {
             ushort crc = 0xFFFF;
             for (int i = 0; i < count; i++)
