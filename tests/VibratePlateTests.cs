@@ -73,6 +73,12 @@ namespace Tests
                 Assert.Equal(new[] { frequency, amplitude, time }, new[] { motor.Frequency, motor.Amplitude, motor.Time }));
         }
 
+        private static void AssertModes0To10(ushort[] block)
+        {
+            for (int i = 0; i < 11; i++)
+                AssertMode(i, block[3 * i], block[3 * i + 1], block[3 * i + 2]);
+        }
+
         [Fact]
         public void ConnectsOverSerialAndTcpAndDisconnects()
         {
@@ -195,8 +201,7 @@ namespace Tests
             Device.SetRegisters(52, 7, 8, 9);
             mVibrateData = new VibrateData();
             LoadAllModelParam();
-            for (int i = 0; i < 11; i++)
-                AssertMode(i, block[3 * i], block[3 * i + 1], block[3 * i + 2]);
+            AssertModes0To10(block);
             AssertMode(11, 5, 5, block[35]);
             AssertMode(12, 7, 8, 9);
         }
@@ -348,8 +353,7 @@ namespace Tests
 
             mVibrateData = new VibrateData();
             LoadAllDefaultParam();
-            for (int i = 0; i < 11; i++)
-                AssertMode(i, block[3 * i], block[3 * i + 1], block[3 * i + 2]);
+            AssertModes0To10(block);
             AssertMode(11, 0, 0, block[35]);
             AssertMode(12, 0, 0, 0);
             Assert.Equal(new ushort[] { b, 1, 2, 3, 4, b }, new[] { mVibrateData.LeftUpMotor, mVibrateData.RightUpMotor,
