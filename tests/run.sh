@@ -11,10 +11,8 @@ gcc -shared -fPIC -o stubs/modemlines/modemlines.so stubs/modemlines/modemlines.
 export PLATE_TCP_PORT=${PLATE_TCP_PORT:-15020}
 dir=$(mktemp -d)
 export PLATE_SERIAL=$dir/plate
-bash stubs/device/start.sh "$PLATE_TCP_PORT" "$dir" &
-device=$!
-trap 'kill $device 2>/dev/null; wait $device 2>/dev/null || true; rm -rf "$dir"' EXIT
-for _ in $(seq 100); do (exec 4<>"/dev/tcp/127.0.0.1/$PLATE_TCP_PORT") 2>/dev/null && break; sleep 0.1; done
+trap 'rm -rf "$dir"' EXIT
 
 runner=${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
-LD_PRELOAD=$PWD/stubs/modemlines/modemlines.so mono "$runner" tests/bin/Debug/net48/Tests.dll -parallel none "$@"
+bash stubs/device/start.sh "$PLATE_TCP_PORT" "$dir" \
+  env LD_PRELOAD="$PWD/stubs/modemlines/modemlines.so" mono "$runner" tests/bin/Debug/net48/Tests.dll -parallel none "$@"
