@@ -148,8 +148,8 @@ namespace Tests
             Assert.True(GetVibrateVoltage());
             Assert.Equal(24.5f, VibrateVoltage);
 
-            Device.SetRegisters(2, 1);
-            Task clear = Task.Delay(500).ContinueWith(_ => Device.SetRegisters(2, 0));
+            Device.SetRegisters(1, 1, 244);
+            Task clear = Task.Delay(500).ContinueWith(_ => Device.SetRegisters(1, 0));
             var watch = System.Diagnostics.Stopwatch.StartNew();
             WaitStop();
             Assert.True(watch.ElapsedMilliseconds >= 400);
@@ -281,10 +281,10 @@ namespace Tests
             SenCombinedParam();
             Assert.Equal(Enumerable.Range(b, 32).Select(v => (ushort)v), Device.Registers(96, 32));
             SendCombindSyntonyParam();
-            Assert.Equal(Enumerable.Range(b + 116, 16).Select(v => (ushort)v), Device.Registers(160, 16));
-            CombinedModel = 0;
-            SendDefaultSyntony();
             Assert.Equal(Enumerable.Range(b + 100, 16).Select(v => (ushort)v), Device.Registers(160, 16));
+            CombinedModel = 1;
+            SendDefaultSyntony();
+            Assert.Equal(Enumerable.Range(b + 116, 16).Select(v => (ushort)v), Device.Registers(160, 16));
 
             Device.SetRegisters(96, Enumerable.Range(b + 200, 32).Select(v => (ushort)v).ToArray());
             Device.SetRegisters(160, Enumerable.Range(b + 300, 16).Select(v => (ushort)v).ToArray());

@@ -652,12 +652,12 @@ namespace IXVADOR.VibratePlate
         {
             try
             {
-                // Polls bit 0 of register 2 every 200 ms until it clears. There is no timeout, so
-                // the calling thread blocks for as long as the bit stays set. On the UI thread,
-                // that freezes the form.
+                // Polls bit 0 of register 1 (running) every 200 ms until it clears. There is no
+                // timeout, so the calling thread blocks for as long as the bit stays set. On the UI
+                // thread, that freezes the form.
                 while (true)
                 {
-                    ushort ushValue = mModbusRtuMaster.ReadHoldingRegister(mModbusRtuMaster.SlaveAddress, 2);
+                    ushort ushValue = mModbusRtuMaster.ReadHoldingRegister(mModbusRtuMaster.SlaveAddress, 1);
                     bool[] bArry = UshortToBoolArray(ushValue);
                     if (!bArry[0])
                     {
@@ -1149,14 +1149,14 @@ namespace IXVADOR.VibratePlate
         public static void SendCombindSyntonyParam()
         {
             // Angle and intensity for each of the 8 steps are interleaved from 160 to 175. This
-            // method sends them from sequence 1 as 16 single writes, and it has no try/catch, so a
-            // failure part-way leaves some registers updated.
+            // method sends them from sequence 0, which LoadResonanceAngle fills, as 16 single
+            // writes, and it has no try/catch, so a failure part-way leaves some registers updated.
             ushort[] usIndex = new ushort[8] { 160, 162, 164, 166, 168, 170, 172, 174 };
             ushort[] usIntensity = new ushort[8] { 161, 163, 165, 167, 169, 171, 173, 175 };
             for (int i = 0; i < 8; i++)
             {
-                mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, usIndex[i], mVibrateData.CombinedVibrate[1].ArryProcess[i].Syntonyangle);
-                mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, usIntensity[i], mVibrateData.CombinedVibrate[1].ArryProcess[i].Syntonyintensity);
+                mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, usIndex[i], mVibrateData.CombinedVibrate[0].ArryProcess[i].Syntonyangle);
+                mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, usIntensity[i], mVibrateData.CombinedVibrate[0].ArryProcess[i].Syntonyintensity);
             }
         }
 
