@@ -53,6 +53,10 @@ namespace Tests
             ReadsBackWhatItWrote(master, 1200);
             master.CloseTcp();
             Assert.ThrowsAny<Exception>(() => master.ReadCoil(1, 1200));
+
+            using (master = new ModbusRtuMaster(Device.Ip, Device.TcpPort.ToString()))
+                Assert.True(master.ReadCoil(1, 1200));
+            Assert.ThrowsAny<Exception>(() => master.ReadCoil(1, 1200));
         }
 
         private static void ReadsBackAs<T>(ModbusRtuMaster master, ushort address, T value)

@@ -132,6 +132,7 @@ namespace melraVik.Communication.Modbus
             // closes the port when the using block ends, so the port is held only for this one
             // request. In network mode the SerialPort object is still constructed from PortName
             // but never opened, and the shared TCP master is used instead.
+            lock (this._modbusLock)
             using (var Masterserialport = new SerialPort(this.PortName))
             {
                 NModbus.IModbusMaster Master;
@@ -141,10 +142,10 @@ namespace melraVik.Communication.Modbus
                     Masterserialport.DataBits = this.DataBits;
                     Masterserialport.Parity = this.Parity;
                     Masterserialport.StopBits = this.StopBits;
-                    // Open fails if the port is already held, whether by another program or by a
-                    // call still inside its using block, because the port is opened anew for every
-                    // request. Line settings are applied before opening so the port opens with
-                    // them.
+                    // Open fails if another program holds the port, because the port is opened
+                    // anew for every request. The lock taken above keeps this instance's other
+                    // calls out until the port is closed again. Line settings are applied before
+                    // opening so the port opens with them.
                     Masterserialport.Open();
                     var adapter = new SerialPortAdapter(Masterserialport);
                     // Adapter timeouts come from ReadTimeout and WriteTimeout, in milliseconds,
@@ -159,9 +160,10 @@ namespace melraVik.Communication.Modbus
                     Master = _Master;
                 }
 
-                // The lock covers only the request itself. In network mode every call goes through
-                // the single _Master and its one TCP connection, so the lock keeps requests on
-                // that connection one at a time.
+                // The lock is already held from before the port opened, so taking it again here
+                // waits for nothing. In network mode every call goes through the single _Master
+                // and its one TCP connection, so the lock keeps requests on that connection one at
+                // a time.
                 lock (this._modbusLock)
                 {
                     bool[] values = Master.ReadCoils(slaveAddress, registerAddress, 1);
@@ -184,6 +186,7 @@ namespace melraVik.Communication.Modbus
         /// <returns></returns>
         public bool[] ReadCoils(byte slaveAddress, ushort registerAddress, ushort count)
         {
+            lock (this._modbusLock)
             using (var Masterserialport = new SerialPort(this.PortName))
             {
                 NModbus.IModbusMaster Master;
@@ -225,6 +228,7 @@ namespace melraVik.Communication.Modbus
         /// <param name="value">值</param> 
         public void WriteCoil(byte slaveAddress, ushort registerAddress, bool value)
         {
+            lock (this._modbusLock)
             using (var Masterserialport = new SerialPort(this.PortName))
             {
                 NModbus.IModbusMaster Master;
@@ -262,6 +266,7 @@ namespace melraVik.Communication.Modbus
         /// <param name="data">值</param> 
         public void WriteCoils(byte slaveAddress, ushort registerAddress, bool[] data)
         {
+            lock (this._modbusLock)
             using (var Masterserialport = new SerialPort(this.PortName))
             {
                 NModbus.IModbusMaster Master;
@@ -297,6 +302,7 @@ namespace melraVik.Communication.Modbus
         /// <returns></returns>
         public ushort ReadHoldingRegister(byte slaveAddress, ushort registerAddress)
         {
+            lock (this._modbusLock)
             using (var Masterserialport = new SerialPort(this.PortName))
             {
                 NModbus.IModbusMaster Master;
@@ -338,6 +344,7 @@ namespace melraVik.Communication.Modbus
         /// <returns></returns>
         public ushort[] ReadHoldingRegisters(byte slaveAddress, ushort registerAddress, ushort count)
         {
+            lock (this._modbusLock)
             using (var Masterserialport = new SerialPort(this.PortName))
             {
                 NModbus.IModbusMaster Master;
@@ -375,6 +382,7 @@ namespace melraVik.Communication.Modbus
         /// <param name="value">值</param> 
         public void WriteHoldingRegister(byte slaveAddress, ushort registerAddress, ushort value)
         {
+            lock (this._modbusLock)
             using (var Masterserialport = new SerialPort(this.PortName))
             {
                 NModbus.IModbusMaster Master;
@@ -411,6 +419,7 @@ namespace melraVik.Communication.Modbus
         /// <param name="data">值</param> 
         public void WriteHoldingRegisters(byte slaveAddress, ushort registerAddress, ushort[] data)
         {
+            lock (this._modbusLock)
             using (var Masterserialport = new SerialPort(this.PortName))
             {
                 NModbus.IModbusMaster Master;
@@ -447,6 +456,7 @@ namespace melraVik.Communication.Modbus
         /// <returns></returns>
         public ushort ReadInputRegister(byte slaveAddress, ushort registerAddress)
         {
+            lock (this._modbusLock)
             using (var Masterserialport = new SerialPort(this.PortName))
             {
                 NModbus.IModbusMaster Master;
@@ -490,6 +500,7 @@ namespace melraVik.Communication.Modbus
         /// <returns></returns>
         public ushort[] ReadInputRegisters(byte slaveAddress, ushort registerAddress, ushort count)
         {
+            lock (this._modbusLock)
             using (var Masterserialport = new SerialPort(this.PortName))
             {
                 NModbus.IModbusMaster Master;
@@ -529,6 +540,7 @@ namespace melraVik.Communication.Modbus
         /// <returns></returns>
         public bool ReadDiscreteRegister(byte slaveAddress, ushort registerAddress)
         {
+            lock (this._modbusLock)
             using (var Masterserialport = new SerialPort(this.PortName))
             {
                 NModbus.IModbusMaster Master;
@@ -572,6 +584,7 @@ namespace melraVik.Communication.Modbus
         /// <returns></returns>
         public bool[] ReadDiscreteRegisters(byte slaveAddress, ushort registerAddress, ushort count)
         {
+            lock (this._modbusLock)
             using (var Masterserialport = new SerialPort(this.PortName))
             {
                 NModbus.IModbusMaster Master;
@@ -870,6 +883,7 @@ namespace melraVik.Communication.Modbus
             {
                 if (disposing)
                 {
+                    CloseTcp();
                 }
 
                 disposedValue = true;
