@@ -160,20 +160,16 @@ namespace melraVik.Communication.Modbus
                     Master = _Master;
                 }
 
-                // The lock is already held from before the port opened, so taking it again here
-                // waits for nothing. In network mode every call goes through the single _Master
-                // and its one TCP connection, so the lock keeps requests on that connection one at
-                // a time.
-                lock (this._modbusLock)
-                {
-                    bool[] values = Master.ReadCoils(slaveAddress, registerAddress, 1);
-                    // Only a reply of exactly one coil is accepted. Anything else raises an
-                    // exception rather than returning a default.
-                    if (values != null && values.Length == 1)
-                        return values[0];
-                    else
-                        throw new Exception("数据异常");
-                }
+                // In network mode every call goes through the single _Master and its one TCP
+                // connection, so the lock taken above keeps requests on that connection one at a
+                // time.
+                bool[] values = Master.ReadCoils(slaveAddress, registerAddress, 1);
+                // Only a reply of exactly one coil is accepted. Anything else raises an
+                // exception rather than returning a default.
+                if (values != null && values.Length == 1)
+                    return values[0];
+                else
+                    throw new Exception("数据异常");
             }
         }
 
@@ -210,12 +206,9 @@ namespace melraVik.Communication.Modbus
                     Master = _Master;
 
                 }
-                lock (this._modbusLock)
-                {
-                    // Multi-value reads return whatever the master returns, with no length check,
-                    // unlike the single-value reads.
-                    return Master.ReadCoils(slaveAddress, registerAddress, count);
-                }
+                // Multi-value reads return whatever the master returns, with no length check,
+                // unlike the single-value reads.
+                return Master.ReadCoils(slaveAddress, registerAddress, count);
             }
         }
 
@@ -251,10 +244,7 @@ namespace melraVik.Communication.Modbus
                 {
                     Master = _Master;
                 }
-                lock (this._modbusLock)
-                {
-                    Master.WriteSingleCoil(slaveAddress, registerAddress, value);
-                }
+                Master.WriteSingleCoil(slaveAddress, registerAddress, value);
             }
         }
 
@@ -287,10 +277,7 @@ namespace melraVik.Communication.Modbus
                 {
                     Master = _Master;
                 }
-                lock (this._modbusLock)
-                {
-                    Master.WriteMultipleCoils(slaveAddress, registerAddress, data);
-                }
+                Master.WriteMultipleCoils(slaveAddress, registerAddress, data);
             }
         }
 
@@ -324,14 +311,11 @@ namespace melraVik.Communication.Modbus
                     Master = _Master;
 
                 }
-                lock (this._modbusLock)
-                {
-                    ushort[] values = Master.ReadHoldingRegisters(slaveAddress, registerAddress, 1);
-                    if (values != null && values.Length == 1)
-                        return values[0];
-                    else
-                        throw new Exception("数据异常");
-                }
+                ushort[] values = Master.ReadHoldingRegisters(slaveAddress, registerAddress, 1);
+                if (values != null && values.Length == 1)
+                    return values[0];
+                else
+                    throw new Exception("数据异常");
             }
         }
 
@@ -367,10 +351,7 @@ namespace melraVik.Communication.Modbus
                 {
                     Master = _Master;
                 }
-                lock (this._modbusLock)
-                {
-                    return Master.ReadHoldingRegisters(slaveAddress, registerAddress, count);
-                }
+                return Master.ReadHoldingRegisters(slaveAddress, registerAddress, count);
             }
         }
 
@@ -404,10 +385,7 @@ namespace melraVik.Communication.Modbus
                     Master = _Master;
                 }
 
-                lock (this._modbusLock)
-                {
-                    Master.WriteSingleRegister(slaveAddress, registerAddress, value);
-                }
+                Master.WriteSingleRegister(slaveAddress, registerAddress, value);
             }
         }
 
@@ -440,10 +418,7 @@ namespace melraVik.Communication.Modbus
                 {
                     Master = _Master;
                 }
-                lock (this._modbusLock)
-                {
-                    Master.WriteMultipleRegisters(slaveAddress, registerAddress, data);
-                }
+                Master.WriteMultipleRegisters(slaveAddress, registerAddress, data);
             }
         }
 
@@ -480,14 +455,11 @@ namespace melraVik.Communication.Modbus
                     Master = _Master;
 
                 }
-                lock (this._modbusLock)
-                {
-                    ushort[] values = Master.ReadInputRegisters(slaveAddress, registerAddress, 1);
-                    if (values != null && values.Length == 1)
-                        return values[0];
-                    else
-                        throw new Exception("数据异常");
-                }
+                ushort[] values = Master.ReadInputRegisters(slaveAddress, registerAddress, 1);
+                if (values != null && values.Length == 1)
+                    return values[0];
+                else
+                    throw new Exception("数据异常");
             }
         }
 
@@ -524,10 +496,7 @@ namespace melraVik.Communication.Modbus
                     Master = _Master;
                 }
 
-                lock (this._modbusLock)
-                {
-                    return Master.ReadInputRegisters(slaveAddress, registerAddress, count);
-                }
+                return Master.ReadInputRegisters(slaveAddress, registerAddress, count);
             }
         }
 
@@ -564,14 +533,11 @@ namespace melraVik.Communication.Modbus
                     Master = _Master;
 
                 }
-                lock (this._modbusLock)
-                {
-                    bool[] values = Master.ReadInputs(slaveAddress, registerAddress, 1);
-                    if (values != null && values.Length == 1)
-                        return values[0];
-                    else
-                        throw new Exception("数据异常");
-                }
+                bool[] values = Master.ReadInputs(slaveAddress, registerAddress, 1);
+                if (values != null && values.Length == 1)
+                    return values[0];
+                else
+                    throw new Exception("数据异常");
             }
         }
 
@@ -608,10 +574,7 @@ namespace melraVik.Communication.Modbus
                     Master = _Master;
                 }
 
-                lock (this._modbusLock)
-                {
-                    return Master.ReadInputs(slaveAddress, registerAddress, count);
-                }
+                return Master.ReadInputs(slaveAddress, registerAddress, count);
             }
         }
 
