@@ -150,14 +150,8 @@ namespace IXVADOR.VibratePlate
                 // CloseTcp clears the field.
                 if (mModbusRtuMaster == null)
                 {
-                    string strPortName = portName;
-                    // aBaudRate is passed as the second constructor argument. Line is 8 data bits,
-                    // one stop bit, no parity.
-                    int aWriteTimeout = aBaudRate;
-                    int aDataBits = 8;
-                    StopBits aStopBits = StopBits.One;
-                    Parity aParity = Parity.None;
-                    mModbusRtuMaster = new ModbusRtuMaster(strPortName, aWriteTimeout, aParity, aDataBits, aStopBits);
+                    // Line is 8 data bits, one stop bit, no parity.
+                    mModbusRtuMaster = new ModbusRtuMaster(portName, aBaudRate, Parity.None, 8, StopBits.One);
                     // The write timeout is fixed at 2000 regardless of the arguments.
                     mModbusRtuMaster.WriteTimeout = 2000;
                     mModbusRtuMaster.SlaveAddress = SlaveStation;
