@@ -383,64 +383,64 @@ namespace IXVADOR.VibratePlate
             // Each mode owns three consecutive registers starting at 16 + 3 * mode: frequency,
             // then amplitude, then time. For example, UP uses 16, DOWM 19, and DISPERSE1 (12) uses
             // 52. Only the motor 0 value is sent.
-            int ModelInex = (int)mModel;
+            int ModelIndex = (int)mModel;
            // There is no try/catch in this method, so communication errors reach the caller.
            switch (mModel)
             {
                 case MODEL.UP:
                     {
-                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 16, mVibrateData.ArryVibrMode[ModelInex].ArryVibrMotor[0].Frequency);
+                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 16, mVibrateData.ArryVibrMode[ModelIndex].ArryVibrMotor[0].Frequency);
                         break;
                     }
                 case MODEL.DOWM:
                     {
                         // 发送下位机当前振动模式频率值
-                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 19, mVibrateData.ArryVibrMode[ModelInex].ArryVibrMotor[0].Frequency);
+                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 19, mVibrateData.ArryVibrMode[ModelIndex].ArryVibrMotor[0].Frequency);
                         break;
                     }
                 case MODEL.LEFT:
                     {
-                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 22, mVibrateData.ArryVibrMode[ModelInex].ArryVibrMotor[0].Frequency);
+                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 22, mVibrateData.ArryVibrMode[ModelIndex].ArryVibrMotor[0].Frequency);
                         break;
                     }
                 case MODEL.RIGHT:
                     {
-                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 25, mVibrateData.ArryVibrMode[ModelInex].ArryVibrMotor[0].Frequency);
+                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 25, mVibrateData.ArryVibrMode[ModelIndex].ArryVibrMotor[0].Frequency);
                         break;
                     }
                 case MODEL.LEFTUP:
                     {
-                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 28, mVibrateData.ArryVibrMode[ModelInex].ArryVibrMotor[0].Frequency);
+                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 28, mVibrateData.ArryVibrMode[ModelIndex].ArryVibrMotor[0].Frequency);
                         break;
                     }
                 case MODEL.RIGHTUP:
                     {
-                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 31, mVibrateData.ArryVibrMode[ModelInex].ArryVibrMotor[0].Frequency);
+                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 31, mVibrateData.ArryVibrMode[ModelIndex].ArryVibrMotor[0].Frequency);
                         break;
                     }
                 case MODEL.LEFTDOWM:
                     {
-                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 34, mVibrateData.ArryVibrMode[ModelInex].ArryVibrMotor[0].Frequency);
+                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 34, mVibrateData.ArryVibrMode[ModelIndex].ArryVibrMotor[0].Frequency);
                         break;
                     }
                 case MODEL.RIGHTDOWM:
                     {
-                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 37, mVibrateData.ArryVibrMode[ModelInex].ArryVibrMotor[0].Frequency);
+                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 37, mVibrateData.ArryVibrMode[ModelIndex].ArryVibrMotor[0].Frequency);
                         break;
                     }
                 case MODEL.LEFTRIGHTCENTER:
                     {
-                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 40, mVibrateData.ArryVibrMode[ModelInex].ArryVibrMotor[0].Frequency);
+                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 40, mVibrateData.ArryVibrMode[ModelIndex].ArryVibrMotor[0].Frequency);
                         break;
                     }
                 case MODEL.UPDOWMCENTER:
                     {
-                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 43, mVibrateData.ArryVibrMode[ModelInex].ArryVibrMotor[0].Frequency);
+                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 43, mVibrateData.ArryVibrMode[ModelIndex].ArryVibrMotor[0].Frequency);
                         break;
                     }
                 case MODEL.DISPERSE:
                     {
-                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 46, mVibrateData.ArryVibrMode[ModelInex].ArryVibrMotor[0].Frequency);
+                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 46, mVibrateData.ArryVibrMode[ModelIndex].ArryVibrMotor[0].Frequency);
                         break;
                     }
                 // GATHER's frequency slot (49) is not written from here. The bulk sends put a
@@ -451,7 +451,7 @@ namespace IXVADOR.VibratePlate
                     }
                 case MODEL.DISPERSE1:
                     {
-                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 52, mVibrateData.ArryVibrMode[ModelInex].ArryVibrMotor[0].Frequency);
+                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 52, mVibrateData.ArryVibrMode[ModelIndex].ArryVibrMotor[0].Frequency);
                         break;
                     }
                 default:
@@ -468,62 +468,62 @@ namespace IXVADOR.VibratePlate
         {
             // Amplitude is the middle register of each mode's triple, at 17 + 3 * mode. For
             // example, RIGHT (3) uses 26. Errors propagate to the caller.
-            int ModelInex = (int)mModel;
+            int ModelIndex = (int)mModel;
             switch (mModel)
             {
                 case MODEL.UP:
                     {
-                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 17, mVibrateData.ArryVibrMode[ModelInex].ArryVibrMotor[0].Amplitude);
+                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 17, mVibrateData.ArryVibrMode[ModelIndex].ArryVibrMotor[0].Amplitude);
                         break;
                     }
                 case MODEL.DOWM:
                     {
-                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 20, mVibrateData.ArryVibrMode[ModelInex].ArryVibrMotor[0].Amplitude);
+                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 20, mVibrateData.ArryVibrMode[ModelIndex].ArryVibrMotor[0].Amplitude);
                         break;
                     }
                 case MODEL.LEFT:
                     {
-                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 23, mVibrateData.ArryVibrMode[ModelInex].ArryVibrMotor[0].Amplitude);
+                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 23, mVibrateData.ArryVibrMode[ModelIndex].ArryVibrMotor[0].Amplitude);
                         break;
                     }
                 case MODEL.RIGHT:
                     {
-                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 26, mVibrateData.ArryVibrMode[ModelInex].ArryVibrMotor[0].Amplitude);
+                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 26, mVibrateData.ArryVibrMode[ModelIndex].ArryVibrMotor[0].Amplitude);
                         break;
                     }
                 case MODEL.LEFTUP:
                     {
-                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 29, mVibrateData.ArryVibrMode[ModelInex].ArryVibrMotor[0].Amplitude);
+                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 29, mVibrateData.ArryVibrMode[ModelIndex].ArryVibrMotor[0].Amplitude);
                         break;
                     }
                 case MODEL.RIGHTUP:
                     {
-                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 32, mVibrateData.ArryVibrMode[ModelInex].ArryVibrMotor[0].Amplitude);
+                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 32, mVibrateData.ArryVibrMode[ModelIndex].ArryVibrMotor[0].Amplitude);
                         break;
                     }
                 case MODEL.LEFTDOWM:
                     {
-                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 35, mVibrateData.ArryVibrMode[ModelInex].ArryVibrMotor[0].Amplitude);
+                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 35, mVibrateData.ArryVibrMode[ModelIndex].ArryVibrMotor[0].Amplitude);
                         break;
                     }
                 case MODEL.RIGHTDOWM:
                     {
-                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 38, mVibrateData.ArryVibrMode[ModelInex].ArryVibrMotor[0].Amplitude);
+                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 38, mVibrateData.ArryVibrMode[ModelIndex].ArryVibrMotor[0].Amplitude);
                         break;
                     }
                 case MODEL.LEFTRIGHTCENTER:
                     {
-                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 41, mVibrateData.ArryVibrMode[ModelInex].ArryVibrMotor[0].Amplitude);
+                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 41, mVibrateData.ArryVibrMode[ModelIndex].ArryVibrMotor[0].Amplitude);
                         break;
                     }
                 case MODEL.UPDOWMCENTER:
                     {
-                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 44, mVibrateData.ArryVibrMode[ModelInex].ArryVibrMotor[0].Amplitude);
+                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 44, mVibrateData.ArryVibrMode[ModelIndex].ArryVibrMotor[0].Amplitude);
                         break;
                     }
                 case MODEL.DISPERSE:
                     {
-                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 47, mVibrateData.ArryVibrMode[ModelInex].ArryVibrMotor[0].Amplitude);
+                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 47, mVibrateData.ArryVibrMode[ModelIndex].ArryVibrMotor[0].Amplitude);
                         break;
                     }
                 // GATHER's amplitude slot (50) is left alone here. The bulk sends fix it at 5.
@@ -533,7 +533,7 @@ namespace IXVADOR.VibratePlate
                     }
                 case MODEL.DISPERSE1:
                     {
-                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 53, mVibrateData.ArryVibrMode[ModelInex].ArryVibrMotor[0].Amplitude);
+                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 53, mVibrateData.ArryVibrMode[ModelIndex].ArryVibrMotor[0].Amplitude);
                         break;
                     }
                 default:
@@ -550,72 +550,72 @@ namespace IXVADOR.VibratePlate
         {
             // Time is the last register of each mode's triple, at 18 + 3 * mode. GATHER is
             // included here, at 51. Errors propagate to the caller.
-            int ModelInex = (int)mModel;
+            int ModelIndex = (int)mModel;
             switch (mModel)
             {
                 case MODEL.UP:
                     {
-                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 18, mVibrateData.ArryVibrMode[ModelInex].ArryVibrMotor[0].Time);
+                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 18, mVibrateData.ArryVibrMode[ModelIndex].ArryVibrMotor[0].Time);
                         break;
                     }
                 case MODEL.DOWM:
                     {
-                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 21, mVibrateData.ArryVibrMode[ModelInex].ArryVibrMotor[0].Time);
+                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 21, mVibrateData.ArryVibrMode[ModelIndex].ArryVibrMotor[0].Time);
                         break;
                     }
                 case MODEL.LEFT:
                     {
-                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 24, mVibrateData.ArryVibrMode[ModelInex].ArryVibrMotor[0].Time);
+                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 24, mVibrateData.ArryVibrMode[ModelIndex].ArryVibrMotor[0].Time);
                         break;
                     }
                 case MODEL.RIGHT:
                     {
-                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 27, mVibrateData.ArryVibrMode[ModelInex].ArryVibrMotor[0].Time);
+                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 27, mVibrateData.ArryVibrMode[ModelIndex].ArryVibrMotor[0].Time);
                         break;
                     }
                 case MODEL.LEFTUP:
                     {
-                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 30, mVibrateData.ArryVibrMode[ModelInex].ArryVibrMotor[0].Time);
+                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 30, mVibrateData.ArryVibrMode[ModelIndex].ArryVibrMotor[0].Time);
                         break;
                     }
                 case MODEL.RIGHTUP:
                     {
-                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 33, mVibrateData.ArryVibrMode[ModelInex].ArryVibrMotor[0].Time);
+                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 33, mVibrateData.ArryVibrMode[ModelIndex].ArryVibrMotor[0].Time);
                         break;
                     }
                 case MODEL.LEFTDOWM:
                     {
-                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 36, mVibrateData.ArryVibrMode[ModelInex].ArryVibrMotor[0].Time);
+                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 36, mVibrateData.ArryVibrMode[ModelIndex].ArryVibrMotor[0].Time);
                         break;
                     }
                 case MODEL.RIGHTDOWM:
                     {
-                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 39, mVibrateData.ArryVibrMode[ModelInex].ArryVibrMotor[0].Time);
+                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 39, mVibrateData.ArryVibrMode[ModelIndex].ArryVibrMotor[0].Time);
                         break;
                     }
                 case MODEL.LEFTRIGHTCENTER:
                     {
-                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 42, mVibrateData.ArryVibrMode[ModelInex].ArryVibrMotor[0].Time);
+                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 42, mVibrateData.ArryVibrMode[ModelIndex].ArryVibrMotor[0].Time);
                         break;
                     }
                 case MODEL.UPDOWMCENTER:
                     {
-                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 45, mVibrateData.ArryVibrMode[ModelInex].ArryVibrMotor[0].Time);
+                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 45, mVibrateData.ArryVibrMode[ModelIndex].ArryVibrMotor[0].Time);
                         break;
                     }
                 case MODEL.DISPERSE:
                     {
-                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 48, mVibrateData.ArryVibrMode[ModelInex].ArryVibrMotor[0].Time);
+                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 48, mVibrateData.ArryVibrMode[ModelIndex].ArryVibrMotor[0].Time);
                         break;
                     }
                 case MODEL.GATHER:
                     {
-                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 51, mVibrateData.ArryVibrMode[ModelInex].ArryVibrMotor[0].Time);
+                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 51, mVibrateData.ArryVibrMode[ModelIndex].ArryVibrMotor[0].Time);
                         break;
                     }
                 case MODEL.DISPERSE1:
                     {
-                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 54, mVibrateData.ArryVibrMode[ModelInex].ArryVibrMotor[0].Time);
+                        mModbusRtuMaster.WriteHoldingRegister(mModbusRtuMaster.SlaveAddress, 54, mVibrateData.ArryVibrMode[ModelIndex].ArryVibrMotor[0].Time);
                         break;
                     }
                 default:
