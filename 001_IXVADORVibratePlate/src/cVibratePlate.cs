@@ -95,19 +95,19 @@ namespace IXVADOR.VibratePlate
         {
             // Bit i of value goes to element i, least significant bit first. For example, 5 gives
             // elements 0 and 2 true and the rest false.
-            bool[] MotorState = new bool[16];
+            bool[] boolArray = new bool[16];
             for (ushort i = 0; i < 16; i++)
             {
                 if ((value & (1 << i)) != 0)
                 {
-                    MotorState[i] = true;
+                    boolArray[i] = true;
                 }
                 else
                 {
-                    MotorState[i] = false;
+                    boolArray[i] = false;
                 }
             }
-            return MotorState;
+            return boolArray;
         }
 
         /// <summary>
