@@ -639,9 +639,8 @@ namespace melraVik.Communication.Modbus
         public bool Write<T>(ushort registerAddress, object value)
         {
             // T alone chooses the encoding. value is converted with Convert, which throws on a
-            // value that does not fit, for example 70000 as short. result is never set to false,
-            // so failures reach the caller as exceptions.
-            bool result = true;
+            // value that does not fit, for example 70000 as short. It always returns true, so
+            // failures reach the caller as exceptions.
             if (typeof(T) == typeof(bool))
             {
                 this.WriteCoil(SlaveAddress, registerAddress, Convert.ToBoolean(value));
@@ -702,7 +701,7 @@ namespace melraVik.Communication.Modbus
             {
                 throw new Exception("不支持此数据类型");
             }
-            return result;
+            return true;
         }
 
 
