@@ -68,8 +68,7 @@ namespace IXVADOR.VibratePlate
 
         public string[] GetPortNames()
         {
-            string[] portNames = System.IO.Ports.SerialPort.GetPortNames();
-            return portNames;
+            return System.IO.Ports.SerialPort.GetPortNames();
         }
 
         /// <summary>
