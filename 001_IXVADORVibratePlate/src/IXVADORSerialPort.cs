@@ -53,11 +53,11 @@ namespace IXVADOR.VibratePlate
                 throw ex;
             }
         }
-        public void Write(byte[] date, int offset, int length)
+        public void Write(byte[] data, int offset, int length)
         {
             try
             {
-                com.Write(date, offset, length);
+                com.Write(data, offset, length);
             }
             catch (Exception ex)
             {
@@ -75,13 +75,13 @@ namespace IXVADOR.VibratePlate
         /// Only stores the settings. The port opens in OpenSerial, and PortName cannot be changed
         /// while the port is open.
         /// </summary>
-        public void InitPort(string port, int baudrate, int databaits, int stopbits, int parity)
+        public void InitPort(string port, int baudrate, int databits, int stopbits, int parity)
         {
             try
             {
                 com.PortName = port;
                 com.BaudRate = baudrate;
-                com.DataBits = databaits;
+                com.DataBits = databits;
                 // Codes 0–3 select the stop bits. Any other value leaves the previous setting.
                 switch (stopbits)
                 {
